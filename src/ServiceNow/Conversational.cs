@@ -104,7 +104,7 @@ namespace ServiceNow
                     // Articles are joined with a blank line both as HTML breaks and as newlines,
                     // so the text reads the same in either rendering; a single article is returned
                     // unchanged.
-                    string aggregatedArticles = knowledgeBaseArticles.Aggregate((next, workingSentence) => next + "</br></br>" + Environment.NewLine + Environment.NewLine + workingSentence);
+                    string aggregatedArticles = knowledgeBaseArticles.Aggregate((joinedArticles, article) => joinedArticles + "</br></br>" + Environment.NewLine + Environment.NewLine + article);
                     string seekerIM = "Relevent knowledge base articles:</br></br>" + 
                                       Environment.NewLine + 
                                       Environment.NewLine + 
