@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using ExtensionLibrary;
 
 /// <summary>
@@ -41,8 +40,7 @@ public class ServiceNowPostConv : IVirtualAgent
 		}
 		using (StreamWriter w = File.AppendText(preLoadedLoggingFile))
 		{
-			StringBuilder line = new StringBuilder(DateTime.Now + " - " + message + Environment.NewLine);
-			w.WriteLine(line.ToString());
+			w.WriteLine(DateTime.Now + " - " + message + Environment.NewLine);
 			w.Close();
 		}
 	}

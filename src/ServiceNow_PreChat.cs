@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using ExtensionLibrary;
 
 /// <summary>
@@ -45,8 +44,7 @@ public class ServiceNowPreChat : IVirtualAgent
 		}
 		using (StreamWriter w = File.AppendText(preLoadedLoggingFile))
 		{
-			StringBuilder line = new StringBuilder(DateTime.Now + " - " + message + Environment.NewLine);
-			w.WriteLine(line.ToString());
+			w.WriteLine(DateTime.Now + " - " + message + Environment.NewLine);
 			w.Close();
 		}
 	}

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using ExtensionLibrary;
 
 namespace ServiceNow
@@ -60,8 +59,7 @@ namespace ServiceNow
             }
             using (StreamWriter w = File.AppendText(preLoadedLoggingFile))
             {
-                StringBuilder line = new StringBuilder(DateTime.Now + " - " + message + Environment.NewLine);
-                    w.WriteLine(line.ToString());
+                w.WriteLine(DateTime.Now + " - " + message + Environment.NewLine);
                 w.Close();
             }
         }
