@@ -80,8 +80,7 @@ public class ServiceNowPreChat : IVirtualAgent
 	{
 		// A connect without a prior offer finds no entry and only logs an error; the guest is then
 		// not disconnected from this agent.
-		var result = this._openSessions.TryGetValue(sessionId, out var seekerInfo);
-		if (result)
+		if (this._openSessions.TryGetValue(sessionId, out var seekerInfo))
 		{
 			var newIncident = new Incident { short_description = seekerInfo._question, contact_type = "chat", work_notes = "Inbound chat by Chime on " + DateTime.Now + " for seeker with e-mail " + seekerInfo._incomingSeekerEmail };
 
@@ -107,7 +106,7 @@ public class ServiceNowPreChat : IVirtualAgent
 
 	public void SeekerDisconnected(int sessionId)
 	{
-		this._openSessions.TryRemove(sessionId, out var _);
+		this._openSessions.TryRemove(sessionId, out _);
 	}
 
 	public bool ReceiveMessage(int sessionId, string email, string msg)

@@ -128,10 +128,9 @@ namespace ServiceNow
         public void SeekerDisconnected(int sessionId)
         {
             this._pluginManager.DisconnectVirtualAgent(sessionId, false);
-            object ignore;
             // The session may have been removed already by a 'y' or 'n' answer; TryRemove leaves
             // that case alone.
-            this._openSessions.TryRemove(sessionId, out ignore);
+            this._openSessions.TryRemove(sessionId, out _);
         }
 
         public bool ReceiveMessage(int sessionId, string email, string msg)
