@@ -68,8 +68,8 @@ public class ServiceNowPostConv : IVirtualAgent
 
 	public bool SeekerConnected(int sessionId)
 	{
-		// The ticket is updated before RemoveSeeker, which the update presumably needs to find the
-		// ticket for this session.
+		// The ticket is updated before RemoveSeeker, since the update needs the session's entry to
+		// find its ticket.
 		this._api.UpdateTicket(sessionId, this._pluginManager.PostChatEventClean(sessionId));
 		this._api.RemoveSeeker(sessionId);
 		// Passing false on disconnect, as in every path here, since no further routing follows the

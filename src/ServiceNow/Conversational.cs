@@ -44,8 +44,8 @@ namespace ServiceNow
             AssemblyName assembly = Assembly.GetEntryAssembly().GetName();
             Version neededVersion = new Version(2, 5, 6330);
             LogMessage(preLoadedLoggingFile, "Need version " + neededVersion + " to run. Assembly " + assembly + " on version: " + assemblyVersion);
-            // Strictly greater, so a host on exactly 2.5.6330 fails the check and Load reports
-            // false.
+            // Strictly greater, yet a host on 2.5.6330 passes: its version reads 2.5.6330.0, above
+            // the needed version, which has no revision part.
             return assemblyVersion > neededVersion;
         }
 
